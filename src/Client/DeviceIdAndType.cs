@@ -1,4 +1,3 @@
-using Brimerel.Sysadex.Device.Sdk.Extensions;
 using Brimerel.Sysadex.Device.Sdk.Model;
 
 namespace Brimerel.Sysadex.Device.Sdk.Client

@@ -772,7 +772,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
                         }
                     case IotMsgStatus.Success:
                         break;
-                    case IotMsgStatus.Other:
+                    case IotMsgStatus.Nominal:
                         {
                             responseT.Entity = JsonSerializeUtil.Deserialize<LinkUserResponse>(iotMessageResponse.Body);
                             _simpleLogger.Verbose($"Response received for  '{ iotMessageResponse.ResponseTopic }': {iotMessageResponse.Body }");
@@ -1250,7 +1250,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
                     break;
                 // The entity is deserialized only when the body was neither "SUCCESS" nor a
                 // recognised error.
-                case IotMsgStatus.Other:
+                case IotMsgStatus.Nominal:
                     {
                         responseT.Entity = JsonSerializeUtil.Deserialize<T>(response.Body);
                         break;

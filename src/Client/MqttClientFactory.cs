@@ -1,12 +1,10 @@
 using System;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
-using Brimerel.Sysadex.Device.Sdk.Extensions;
 using Brimerel.Sysadex.Device.Sdk.Model;
 using Brimerel.Sysadex.Device.Sdk.Util;
 using Brimerel.Sysadex.Device.Sdk.Client;
 using uPLibrary.Networking.M2Mqtt;
-using uPLibrary.Networking.M2Mqtt.Exceptions;
 using uPLibrary.Networking.M2Mqtt.Messages;
 using Newtonsoft.Json;
 

@@ -35,7 +35,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Model
     /// Entity holds the typed body, and RequestMessage links the reply back to the request that
     /// produced it.
     /// </summary>
-    public class IotMessageResponse<T> : IotMessageResponse
+    public partial class IotMessageResponse<T> : IotMessageResponse
     {
         public T Entity { get; set; }
 

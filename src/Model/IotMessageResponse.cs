@@ -14,7 +14,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Model
         Nominal, Success, Error
     };
 
-    public class IotMessageResponse<T>
+    public partial class IotMessageResponse<T>
     {
         public IotMsgStatus status { get; set; } = IotMsgStatus.Nominal;
         public string message { get; set; }
@@ -38,7 +38,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Model
         string publicKey { get; set; }
     }
 
-    public class IotMessageAcknowledge
+    public partial class IotMessageAcknowledge
     {
         public string Acknowledge { get; set; }
     }

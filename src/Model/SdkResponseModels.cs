@@ -88,7 +88,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Model
     /// status carries a text value, and failureReason is expected to be filled when it reports a
     /// failure.
     /// </summary>
-    public class IotMessageAcknowledge
+    public partial class IotMessageAcknowledge
     {
         public string status { get; set; }
         public string failureReason { get; set; }
