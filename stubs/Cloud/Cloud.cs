@@ -1,5 +1,5 @@
 // Stands in for the Sysadex cloud, which can't be had here: AWS IoT's MQTT broker with the device
-// shadows, and the device-management and firmware services behind it. It runs an MQTTnet broker
+// shadows, and the device-management, storage and firmware services behind it. It runs an MQTTnet broker
 // over TLS that takes only clients whose certificate its own CA signed, provisions devices with
 // certificates from that CA, and answers each request from what it holds. Sign-in is a stand-in
 // too: any non-empty password passes, and an auth token names its user.
@@ -162,7 +162,7 @@ namespace Brimerel.Sysadex.CloudStandIn
         /// </summary>
         public async Task CommandAsync(string deviceId, string json)
         {
-            var command = JObject.Parse(json);
+            var command = Parse(json);
             command["executionId"] ??= Guid.NewGuid().ToString();
             command["timestamp"] ??= DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
             var update = new JObject { ["state"] = new JObject { ["desired"] = new JObject { ["command"] = command } } };
@@ -212,14 +212,14 @@ namespace Brimerel.Sysadex.CloudStandIn
             {
                 return verb == "get"
                     ? new List<(string, string)> { (topic + "/accepted", ShadowDocument(shadowDevice)) }
-                    : verb == "update" ? UpdateShadow(shadowDevice, JObject.Parse(body)) : new List<(string, string)>();
+                    : verb == "update" ? UpdateShadow(shadowDevice, Parse(body)) : new List<(string, string)>();
             }
             if (path.Length < 4 || path[0] != "sysadex" || !_devices.TryGetValue(path[2], out var device))
             {
                 return new List<(string, string)>();
             }
             device.Type = path[1];
-            var request = body.StartsWith("{") ? JObject.Parse(body) : new JObject();
+            var request = body.StartsWith("{") ? Parse(body) : new JObject();
             var route = Route(device, path[3..], request);
             if (route == null)
             {
@@ -257,7 +257,7 @@ namespace Brimerel.Sysadex.CloudStandIn
             ["user", var p, "modifyuserrole"] => ($"user/{p}/modifyuserrole/{request["requestId"]}", () => ModifyRole(device, request)),
             ["user", var p, "updatepin"] => ($"user/{p}/updatepin/{request["requestId"]}", () => UpdatePin(device, p, request)),
             ["user", var p, "devicereset"] => ($"user/{p}/deviceresetstatus", () => Reset(device)),
-            _ => null
+            _ => StorageRoute(device, action, request)
         };
 
         private object NewLinkCode(Device device)
@@ -417,6 +417,12 @@ namespace Brimerel.Sysadex.CloudStandIn
             }
             return delta;
         }
+
+        /// <summary>
+        /// Parses a message, its dates kept as the strings that were sent.
+        /// </summary>
+        private static JObject Parse(string json) =>
+            JsonConvert.DeserializeObject<JObject>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
 
         private static void Merge(JObject target, JObject update)
         {
