@@ -959,7 +959,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
                                 ExecutionId = executionId,
                                 Key = key,
                                 ExexcutorPrincipalId =
-                                    (string)shadowCommand["PrincipalId"],
+                                    (string)shadowCommand["principalId"],
                                 UserPrincipalId =
                                     (string)shadowCommand["parameters"]
                                         ?["affectedUserPrincipalId"],
