@@ -21,10 +21,11 @@ namespace Brimerel.Sysadex.Device.Sdk.Tests
             device.LinkUserAndSaveCert(new LinkUserRequestSM { username = username, password = password, deviceName = "Bench" });
 
         [Fact]
-        public async Task InitializeInstanceConnectsPingsAndDisconnects()
+        public async Task InitializeInstanceConnectsPingsAndDisconnectsEveryClient()
         {
             var deviceId = NewDeviceId();
             Cloud.Provision(deviceId);
+            var clients = (await Cloud.Server.GetClientsAsync()).Count;
             DeviceMqttClient.InitializeInstance(new SimpleLoggerToConsole(), new DeviceIdAndType { DeviceId = deviceId, DeviceType = DeviceTypes.LsmsMassSpec });
             var device = DeviceMqttClient.Instance;
             Assert.True(device.IsConnected);
@@ -32,9 +33,18 @@ namespace Brimerel.Sysadex.Device.Sdk.Tests
             var ping = await device.Ping();
             Assert.Equal("sysadex/LsmsMassSpec/" + deviceId + "/ping", ping.ResponseTopic);
             Assert.NotEqual(IotMsgStatus.Error, ping.Status);
+            await device.GetUserStorageQuota("someone");
+            Assert.Equal(clients + 2, (await Cloud.Server.GetClientsAsync()).Count);
 
             device.DisconnectClient();
             Assert.False(device.IsConnected);
+            WaitFor(() => Cloud.Server.GetClientsAsync().Result.Count == clients);
+
+            var later = new DeviceMqttClient(new SimpleLoggerToConsole(), new DeviceIdAndType { DeviceId = deviceId, DeviceType = DeviceTypes.LsmsMassSpec }, connect: false);
+            Assert.False(later.IsConnected);
+            later.Connect();
+            Assert.Equal("sysadex/LsmsMassSpec/" + deviceId + "/ping", (await later.Ping()).ResponseTopic);
+            later.DisconnectClient();
         }
 
         [Fact]
@@ -152,6 +162,9 @@ namespace Brimerel.Sysadex.Device.Sdk.Tests
             Assert.Equal("doorOpened", (string)eventData["eventKey"]);
             Assert.False(string.IsNullOrEmpty((string)eventData["timestamp"]));
             Assert.Equal("e-9", (string)JObject.Parse(ReceivedOn(topic + "metricsmanagerlogs"))["eventId"]);
+
+            await device.AcknowledgeRemoteCommand(new RemoteCommandAck { status = "failed", failureReason = "jammed" }, "c-4");
+            Assert.Contains("\"failureReason\":\"jammed\"", ReceivedOn(topic + "command/c-4/result"));
             device.DisconnectClient();
         }
 
