@@ -3,9 +3,11 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Brimerel.Sysadex.CloudStandIn;
 using Brimerel.Sysadex.Device.Sdk.Client;
 using Brimerel.Sysadex.Device.Sdk.Initialize;
+using Brimerel.Sysadex.Device.Sdk.Model;
 using Brimerel.Sysadex.Device.Sdk.Util;
 using Xunit;
 
@@ -44,6 +46,9 @@ namespace Brimerel.Sysadex.Device.Sdk.Tests
             Cloud.Provision(deviceId);
             return new DeviceMqttClient(new SimpleLoggerToConsole(), new DeviceIdAndType { DeviceId = deviceId, DeviceType = deviceType });
         }
+
+        public static Task<IotMessageResponse<LinkUserResponse>> Link(DeviceMqttClient device, string username, string password = "pw") =>
+            device.LinkUserAndSaveCert(new LinkUserRequestSM { username = username, password = password, deviceName = "Bench" });
 
         public static void WaitFor(Func<bool> condition)
         {

@@ -17,9 +17,6 @@ namespace Brimerel.Sysadex.Device.Sdk.Tests
     /// </summary>
     public class DeviceJobTests
     {
-        private static Task<IotMessageResponse<LinkUserResponse>> Link(DeviceMqttClient device, string username, string password = "pw") =>
-            device.LinkUserAndSaveCert(new LinkUserRequestSM { username = username, password = password, deviceName = "Bench" });
-
         [Fact]
         public async Task InitializeInstanceConnectsPingsAndDisconnectsEveryClient()
         {

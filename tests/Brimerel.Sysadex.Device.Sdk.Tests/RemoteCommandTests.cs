@@ -101,7 +101,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Tests
         {
             var deviceId = NewDeviceId();
             var device = Connect(deviceId);
-            var p = (await device.LinkUserAndSaveCert(new LinkUserRequestSM { username = "ne.ol", password = "pw" })).Entity.principalId;
+            var p = (await Link(device, "ne.ol")).Entity.principalId;
             var unlinked = new List<RemoteUnlinkUserEventArgs>();
             device.RemoteUnlinkUserEvent += (_, e) => unlinked.Add(e);
 

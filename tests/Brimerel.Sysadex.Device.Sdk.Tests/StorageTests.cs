@@ -18,7 +18,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Tests
             var device = Connect(NewDeviceId());
             var errors = new List<Exception>();
             device.IotError += (_, e) => errors.Add(e);
-            var p = (await device.LinkUserAndSaveCert(new LinkUserRequestSM { username = "lu.ma", password = "pw", deviceName = "Bench" })).Entity.principalId;
+            var p = (await Link(device, "lu.ma")).Entity.principalId;
 
             var created = await device.CreateFolder(p, new CreateFolderRequest { folderName = "Runs", parentAssetId = "" });
             Assert.Equal("Runs", created.Entity.folderName);
