@@ -572,7 +572,6 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
         private readonly DeviceIdAndType _options;
         private readonly string _deviceId;
         private readonly List<IotMessageResponse> _responses = new List<IotMessageResponse>();
-        private readonly AutoResetEvent _signal = new AutoResetEvent(false);
         private TimeSpan _timeout = TimeSpan.FromSeconds(60);
         private readonly CertificateHelper _certificateHelper;
         private const string AwsTopicPrefix = "$aws";
@@ -733,11 +732,11 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
                     RaiseSignalREvent(iotMessageResponse);
                 else
                     _responses.Add(iotMessageResponse);
-            }
 
-            // The signal is set for every message, including ones that were not queued. Waiters
-            // then re-check the list and wait again.
-            _signal.Set();
+                // Every message wakes every waiter, including for ones that were not queued.
+                // Waiters then re-check the list and wait again.
+                Monitor.PulseAll(_lock);
+            }
         }
 
         /// <summary>
@@ -1103,8 +1102,8 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
                 }
 
                 // If the wait throws, for example on a timeout, the error is raised through
-                // IotError and this empty response is returned. Callers therefore get an empty
-                // response rather than an exception.
+                // IotError and this response is returned with status Error and the exception's
+                // message. Callers therefore get an error response rather than an exception.
                 response = new IotMessageResponse<T>();
 
                 // Wait for a response to the publish.
@@ -1114,6 +1113,8 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
                 }
                 catch (Exception e)
                 {
+                    response.Status = IotMsgStatus.Error;
+                    response.ErrorMessage = new IotErrorMessage { errorMessage = e.Message };
                     IotError?.Invoke(this, e);
                 }
 
@@ -1185,10 +1186,10 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
         }
 
         /// <summary>
-        /// All waiters share one AutoResetEvent and one response list. A wake-up only means some
-        /// message arrived, not one for this request. A message whose topic does not match stays in
-        /// the list for another waiter, and this loop waits again. Each wait restarts the full
-        /// timeout, which is 60 seconds when timeSpanInSeconds is 0.
+        /// All waiters share _lock and one response list, and each message wakes them all. A wake-up
+        /// only means some message arrived, not one for this request. A message whose topic does
+        /// not match stays in the list for another waiter, and this loop waits again. Each wait
+        /// restarts the full timeout, which is 60 seconds when timeSpanInSeconds is 0.
         /// </summary>
         private IotMessageResponse<T> WaitForResponse<T>(IotRequestMessage iotRequestMessage, int timeSpanInSeconds = 0)
         {
@@ -1197,27 +1198,27 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
             _timeout = timeSpanInSeconds == 0 ? TimeSpan.FromSeconds(60) : TimeSpan.FromSeconds(timeSpanInSeconds);
 
             IotMessageResponse response;
-            while (true)
+            lock (_lock)
             {
-                if (!_signal.WaitOne(_timeout))
-                {
-                    throw new TimeoutException(String.Format("Processing of request-{0} failed. Timeout = {1}", iotRequestMessage.RequestTopic, _timeout));
-                }
-                lock (_lock)
+                while (true)
                 {
                     // Get latest response with the responseTopic from its history.
                     response = _responses
                         .FirstOrDefault(m => m.ResponseTopic == iotRequestMessage.ResponseTopic);
-                    if (response == null)
+                    if (response != null)
                     {
-                        _simpleLogger.Verbose($"Note, no response with response topic '{iotRequestMessage.ResponseTopic}' (This can be caused by multiple messages in flight at the same time)");
-                        continue;
+                        break;
                     }
-                    // The matched response is removed so that a second request on the same topic
-                    // cannot consume it again.
-                    _responses.Remove(response);
+                    // The reply may already have come before this wait began, so the list is
+                    // checked before each wait.
+                    if (!Monitor.Wait(_lock, _timeout))
+                    {
+                        throw new TimeoutException(String.Format("Processing of request-{0} failed. Timeout = {1}", iotRequestMessage.RequestTopic, _timeout));
+                    }
                 }
-                break;
+                // The matched response is removed so that a second request on the same topic
+                // cannot consume it again.
+                _responses.Remove(response);
             }
 
             var responseT = new IotMessageResponse<T>

@@ -166,6 +166,31 @@ namespace Brimerel.Sysadex.Device.Sdk.Tests
         }
 
         [Fact]
+        public async Task AReplyThatNeverComesTimesOutAsAnErrorWhileOthersArrive()
+        {
+            // A device that the cloud's services don't know: the broker takes it, nothing answers.
+            var known = NewDeviceId();
+            var unknown = NewDeviceId();
+            Cloud.Provision(known);
+            var paths = CertificateFilePathHelper.Instance;
+            File.Copy(paths.DevicePemCert(known), paths.DevicePemCert(unknown));
+            File.Copy(paths.DevicePemCertPrivateKey(known), paths.DevicePemCertPrivateKey(unknown));
+            var device = new DeviceMqttClient(new SimpleLoggerToConsole(), new DeviceIdAndType { DeviceId = unknown, DeviceType = DeviceTypes.LsmsMassSpec });
+            var errors = new List<Exception>();
+            device.IotError += (_, e) => errors.Add(e);
+
+            var waiting = device.GetLatestFirmwareInfo();
+            // The broker echoes a ping at once, while the other request still waits.
+            Assert.Equal("sysadex/LsmsMassSpec/" + unknown + "/ping", (await device.Ping()).ResponseTopic);
+            var firmware = await waiting;
+
+            Assert.Equal(IotMsgStatus.Error, firmware.Status);
+            Assert.Contains("Timeout", firmware.ErrorMessage.errorMessage);
+            Assert.IsType<TimeoutException>(Assert.Single(errors));
+            device.DisconnectClient();
+        }
+
+        [Fact]
         public async Task LatestFirmwareComesFromTheCatalogueForTheDevicesType()
         {
             var device = Connect(NewDeviceId());
