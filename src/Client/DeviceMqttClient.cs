@@ -566,7 +566,8 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
 
         private readonly MqttClient _client;
         private readonly Dictionary<string, MqttClient> _userClients;
-        private readonly HashSet<string> _subscribedList = new HashSet<string>();
+        // Each subscribed topic, with the client that subscribed to it.
+        private readonly Dictionary<string, MqttClient> _subscribedList = new Dictionary<string, MqttClient>();
         private readonly ISimpleLogger _simpleLogger;
         private readonly object _lock = new object();
         private readonly DeviceIdAndType _options;
@@ -618,7 +619,8 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
                 IntitalizeAwsRootPublicKeyFile();
             }
             _client = MqttClientFactory.GetClient(SysadexUrls.Instance.AwsMqttUrl, SysadexUrls.Instance.AwsIotPort, ca, pem, pk, connect);
-            // The handler is attached once here. DisconnectOneClient detaches it again.
+            // The handler is attached here. DisconnectOneClient detaches it again, and Connect
+            // attaches it anew.
             _client.MqttMsgPublishReceived += ClientMsgReceived;
             if (connect)
             {
@@ -636,6 +638,9 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
             // Only need to connect and subscribe once.
             if (!_client.IsConnected)
             {
+                // Removed first, so the handler is attached once whether or not DisconnectClient ran.
+                _client.MqttMsgPublishReceived -= ClientMsgReceived;
+                _client.MqttMsgPublishReceived += ClientMsgReceived;
                 // The client id is "client_" plus the first four hex digits of a new GUID, so it
                 // differs on each connect.
                 _client.Connect("client_" + Guid.NewGuid().ToString().Substring(0, 4));
@@ -659,6 +664,12 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
             // The handler is detached first, so no messages are processed while the client is
             // disconnecting.
             client.MqttMsgPublishReceived -= ClientMsgReceived;
+            // Its subscriptions end with it, so a client connected later subscribes to them again.
+            lock (_lock)
+            {
+                foreach (var topic in _subscribedList.Where(s => s.Value == client).Select(s => s.Key).ToList())
+                    _subscribedList.Remove(topic);
+            }
             if (client.IsConnected)
             {
                 // Disconnect errors are logged and swallowed, so disconnecting never throws to the
@@ -1150,21 +1161,25 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
         }
 
         /// <summary>
-        /// Only topics in _subscribedList are treated as already subscribed. Linked-user response
-        /// topics are recorded in their own set, which decides how incoming messages are routed.
+        /// Only topics in _subscribedList are treated as already subscribed, by any connected
+        /// client. Linked-user response topics are recorded in their own set, which decides how
+        /// incoming messages are routed.
         /// </summary>
         private void Subscribe(string topic, MqttClient client, bool isLinkedUser = false)
         {
-            if (_subscribedList.Contains(topic))
+            lock (_lock)
             {
-                _simpleLogger.Verbose("Already subscribed to topic '" + topic + "'");
-                return;
-            }
+                if (_subscribedList.ContainsKey(topic))
+                {
+                    _simpleLogger.Verbose("Already subscribed to topic '" + topic + "'");
+                    return;
+                }
 
-            if (isLinkedUser)
-                _subscribedLinkedUserResponseList.Add(topic);
-            else
-                _subscribedList.Add(topic);
+                if (isLinkedUser)
+                    _subscribedLinkedUserResponseList.Add(topic);
+                else
+                    _subscribedList.Add(topic, client);
+            }
 
             // QoS 1 means delivery at least once, so a duplicate response message is possible.
             client.Subscribe(new[] { topic }, new byte[] { 1 /*Guaranteed Delivery with Acknowledgment*/ });
@@ -1177,9 +1192,13 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
         /// </summary>
         private void Unsubscribe(string topic, MqttClient client)
         {
-            if (_subscribedList.Contains(topic))
+            bool subscribed;
+            lock (_lock)
             {
-                _subscribedList.Remove(topic);
+                subscribed = _subscribedList.Remove(topic);
+            }
+            if (subscribed)
+            {
                 client.Unsubscribe(new[] { topic });
                 _simpleLogger.Verbose("Undubscribed to topic '" + topic + "'");
             }

@@ -36,6 +36,9 @@ namespace Brimerel.Sysadex.Device.Sdk.Tests
             device.DisconnectClient();
             Assert.False(device.IsConnected);
             WaitFor(() => Cloud.Server.GetClientsAsync().Result.Count == clients);
+            device.Connect();
+            Assert.Equal(ping.ResponseTopic, (await device.Ping()).ResponseTopic);
+            device.DisconnectClient();
 
             var later = new DeviceMqttClient(new SimpleLoggerToConsole(), new DeviceIdAndType { DeviceId = deviceId, DeviceType = DeviceTypes.LsmsMassSpec }, connect: false);
             Assert.False(later.IsConnected);
@@ -84,6 +87,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Tests
             var device = Connect(NewDeviceId());
             var linked = await Link(device, "di.ho");
             var clients = (await Cloud.Server.GetClientsAsync()).Count;
+            Assert.NotNull((await device.GetUserStorageQuota(linked.Entity.principalId)).Entity);
 
             var unlinked = await device.UnlinkUser(linked.Entity.principalId);
             Assert.Equal("SUCCESS", unlinked.Body);
@@ -92,6 +96,9 @@ namespace Brimerel.Sysadex.Device.Sdk.Tests
             var unknown = await device.UnlinkUser(linked.Entity.principalId);
             Assert.Equal(IotMsgStatus.Error, unknown.Status);
             Assert.Equal(clients + 1, (await Cloud.Server.GetClientsAsync()).Count);
+
+            Assert.Equal(linked.Entity.principalId, (await Link(device, "di.ho")).Entity.principalId);
+            Assert.NotNull((await device.GetUserStorageQuota(linked.Entity.principalId)).Entity);
             device.DisconnectClient();
         }
 
