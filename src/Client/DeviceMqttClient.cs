@@ -235,8 +235,8 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
                 var linkUser = await GetLinkCode();
                 addLinkedUser.linkCode = linkUser.Entity.linkCode;
                 remoteLinkUserResponse = await RemoteLinkUserWithAuthCode(addLinkedUser);
-                // The link code is copied onto the entity so the shadow handler can send a
-                // negative acknowledgement for this same code.
+                // The link code is copied onto the entity, so the response names the code it
+                // answers.
                 remoteLinkUserResponse.Entity.linkCode = linkUser.Entity?.linkCode;
 
                 if (remoteLinkUserResponse.Status != IotMsgStatus.Error)
@@ -848,7 +848,10 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
             
             var key = (string)shadowCommand["key"];
             var hasRemoteError = false;
+            string failureReason = null;
             var linkUserResponse = new IotMessageResponse<LinkUserResponse>();
+            // RemoteLinkUser writes the link code it got onto this request, even when it throws.
+            var linkUserAuthToken = new LinkUserAuthToken();
             var executionId = (string)shadowCommand["executionId"];
 
             try
@@ -910,11 +913,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
                             var authToken =
                                 (string)shadowCommand["parameters"]
                                     ?["authToken"];
-                            var linkUserAuthToken =
-                                new LinkUserAuthToken
-                                {
-                                    authToken = authToken
-                                };
+                            linkUserAuthToken.authToken = authToken;
                             linkUserResponse =
                                 await RemoteLinkUserAndSaveCert(
                                     linkUserAuthToken);
@@ -1012,6 +1011,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
                 _simpleLogger.Verbose("Error receiving remote command: '" + e.Message + "'");
 
                 hasRemoteError = true;
+                failureReason = e.Message;
                 var remoteCommandException = new IotRemoteCommandException(key, executionId, "Command Key = " + key + ", Execution Id = " + executionId + " ", e);
                 IotError?.Invoke(this, remoteCommandException);
             }
@@ -1022,9 +1022,13 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
                 {
                     if (key == "LINK_USER")
                     {
-                        // The link code may be null here if the failure happened before a response
-                        // entity existed.
-                        await LinkUserNegativeAcknowledge(linkUserResponse.Entity?.linkCode);
+                        // The link code is null here only if the failure happened before a link
+                        // code was obtained.
+                        await LinkUserNegativeAcknowledge(linkUserAuthToken.linkCode);
+                    }
+                    else
+                    {
+                        await AcknowledgeRemoteCommand(executionId, false, failureReason);
                     }
                 }
                 else

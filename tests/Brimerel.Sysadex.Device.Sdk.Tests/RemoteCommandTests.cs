@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Brimerel.Sysadex.Device.Sdk.Client;
 using Brimerel.Sysadex.Device.Sdk.Model;
 using Brimerel.Sysadex.Device.Sdk.Util;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using static Brimerel.Sysadex.Device.Sdk.Tests.CloudFixture;
 
@@ -134,13 +135,14 @@ namespace Brimerel.Sysadex.Device.Sdk.Tests
             Assert.Single(linked);
             var failure = Assert.IsType<IotRemoteCommandException>(errors.Last());
             Assert.Equal(("LINK_USER", "l2"), (failure.Key, failure.ExecutionId));
-            Assert.Contains(Cloud.Received, m => m.Topic.StartsWith("sysadex/LsmsMassSpec/" + deviceId + "/linkuser/") && m.Topic.EndsWith("/acknowledge") && m.Body.Contains("\"status\":\"ERROR\""));
+            var linkCode = (string)JObject.Parse(ReceivedOn("sysadex/LsmsMassSpec/" + deviceId + "/linkuserwithauthtoken"))["linkCode"];
+            Assert.Contains("\"status\":\"ERROR\"", ReceivedOn("sysadex/LsmsMassSpec/" + deviceId + "/linkuser/" + linkCode + "/acknowledge"));
             Assert.False(Acknowledged(deviceId, "l2"));
             device.DisconnectClient();
         }
 
         [Fact]
-        public async Task ACommandWithoutParametersFailsAndIsStillCleared()
+        public async Task ACommandWithoutParametersFailsIsAcknowledgedAsFailedAndCleared()
         {
             var deviceId = NewDeviceId();
             var device = Connect(deviceId);
@@ -151,7 +153,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Tests
 
             var failure = Assert.IsType<IotRemoteCommandException>(Assert.Single(errors));
             Assert.Equal(("selfTest", "f1"), (failure.Key, failure.ExecutionId));
-            Assert.False(Acknowledged(deviceId, "f1"));
+            Assert.Contains("\"status\":\"failed\"", ReceivedOn("sysadex/LsmsMassSpec/" + deviceId + "/command/f1/result"));
             device.DisconnectClient();
         }
 
