@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -527,9 +528,9 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
 
         public Task<IotMessageResponse<NullResponse>> SendEventData(EventData eventData)
         {
-            // The caller's timestamp is always overwritten with the current UTC time of day,
-            // formatted by the current culture.
-            eventData.timestamp = DateTime.UtcNow.ToLongTimeString();
+            // The caller's timestamp is always overwritten with the current UTC date and time, in
+            // ISO 8601 round-trip form.
+            eventData.timestamp = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
             var action = "event";
             return Publish<NullResponse>(action, null, eventData);
         }

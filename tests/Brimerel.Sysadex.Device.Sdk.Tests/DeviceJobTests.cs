@@ -162,9 +162,9 @@ namespace Brimerel.Sysadex.Device.Sdk.Tests
             var telemetry = JObject.Parse(ReceivedOn(topic + "telemetry"));
             Assert.Equal(deviceId, (string)telemetry["deviceId"]);
             Assert.Equal(0.25, (double)telemetry["records"][0]["vacuum"]);
-            var eventData = JObject.Parse(ReceivedOn(topic + "event"));
-            Assert.Equal("doorOpened", (string)eventData["eventKey"]);
-            Assert.False(string.IsNullOrEmpty((string)eventData["timestamp"]));
+            var eventBody = ReceivedOn(topic + "event");
+            Assert.Equal("doorOpened", (string)JObject.Parse(eventBody)["eventKey"]);
+            Assert.Contains("\"timestamp\":\"" + DateTime.UtcNow.ToString("yyyy-MM-dd") + "T", eventBody);
             Assert.Equal("e-9", (string)JObject.Parse(ReceivedOn(topic + "metricsmanagerlogs"))["eventId"]);
 
             await device.AcknowledgeRemoteCommand(new RemoteCommandAck { status = "failed", failureReason = "jammed" }, "c-4");
