@@ -642,9 +642,9 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
                 // Removed first, so the handler is attached once whether or not DisconnectClient ran.
                 _client.MqttMsgPublishReceived -= ClientMsgReceived;
                 _client.MqttMsgPublishReceived += ClientMsgReceived;
-                // The client id is "client_" plus the first four hex digits of a new GUID, so it
-                // differs on each connect.
-                _client.Connect("client_" + Guid.NewGuid().ToString().Substring(0, 4));
+                // The client id is "client_" plus the first sixteen hex digits of a new GUID, so it
+                // differs on each connect and from other clients'.
+                _client.Connect("client_" + Guid.NewGuid().ToString("N").Substring(0, 16));
                 this.SubscribeMqttTopics();
             }
         }

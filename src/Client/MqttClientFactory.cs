@@ -55,9 +55,9 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
             // subscribing.
             if (connect)
             {
-                // The client id keeps only four hex characters of a new GUID, so two clients can
-                // collide and the broker may drop one of them.
-                clientSocket.Connect($@"client_{Guid.NewGuid().ToString().Substring(0, 4)}");
+                // The client id keeps sixteen hex characters of a new GUID, so clients don't collide,
+                // and stays within the 23 characters that every MQTT 3.1.1 broker takes.
+                clientSocket.Connect($@"client_{Guid.NewGuid().ToString("N").Substring(0, 16)}");
             }
 
             // The client has no reconnect logic here; the caller owns its lifetime and
