@@ -290,9 +290,11 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
                 //Link user
                 linkUserResponse = await LinkUserWithCode(request);
 
-                // The acknowledgement is sent whenever a link code was obtained, whatever status
-                // the link response has.
-                await LinkUserAcknowledge(linkCode.Entity.linkCode);
+                // The acknowledgement is sent only when the link succeeded.
+                if (linkUserResponse.Status != IotMsgStatus.Error)
+                {
+                    await LinkUserAcknowledge(linkCode.Entity.linkCode);
+                }
             }
             else
             {

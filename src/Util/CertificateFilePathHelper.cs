@@ -29,14 +29,14 @@ namespace Brimerel.Sysadex.Device.Sdk.Util
                 _localCertificatesParentFolder = localCertificatesParentFolder
             };
 
-            // Instance is assigned before the directory is created, so if CreateDirectory throws,
-            // Instance stays set and a retry hits the "only once" check.
-            Instance = instance;
-
+            // Instance is assigned after the directory is created, so if CreateDirectory throws,
+            // Instance stays unset and a retry can succeed.
             if (!Directory.Exists(instance.CertificatesPath))
             {
                 Directory.CreateDirectory(instance.CertificatesPath);
             }
+
+            Instance = instance;
         }
 
         public static CertificateFilePathHelper Instance { get; private set; }

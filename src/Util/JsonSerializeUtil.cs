@@ -19,12 +19,13 @@ namespace Brimerel.Sysadex.Device.Sdk.Util
         private static JsonSerializerSettings GetSettings()
         {
             // Lazy init is not locked; two threads may each build settings, which are equivalent,
-            // so either result works.
+            // so either result works. Settings are published only once complete.
             if (_settings == null)
             {
-                _settings = new JsonSerializerSettings();
-                _settings.ContractResolver = new CamelCasePropertyNamesContractResolver();
-                _settings.Converters.Add(new StringEnumConverter());
+                var settings = new JsonSerializerSettings();
+                settings.ContractResolver = new CamelCasePropertyNamesContractResolver();
+                settings.Converters.Add(new StringEnumConverter());
+                _settings = settings;
             }
 
             return _settings;
