@@ -81,8 +81,8 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
                 // distinct topics.
                 modifyUserRoleResponse = await Publish<ModifyUserRoleResponse>(action, action + "/" + modifyUserRole.RequestId, modifyUserRole);
                 // Success is judged by comparing the role returned by the cloud with the role that
-                // was requested.
-                if (modifyUserRoleResponse.Entity.Role == modifyUserRole.Role)
+                // was requested; an error reply has no entity.
+                if (modifyUserRoleResponse.Entity?.Role == modifyUserRole.Role)
                 {
                     _simpleLogger.Verbose("User role changed successfully for " + modifyUserRoleRequest.AffectedPrincipalId + " to: '" + modifyUserRole.Role + "'");
                 }

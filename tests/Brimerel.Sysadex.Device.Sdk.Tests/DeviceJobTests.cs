@@ -116,6 +116,8 @@ namespace Brimerel.Sysadex.Device.Sdk.Tests
             Assert.Equal("SUCCESS", updated.Entity.status);
             var role = await device.ModifyUserRole(new ModifyUserRoleSM { NewRole = "admin", AffectedPrincipalId = user, RequestedPrincipalId = admin });
             Assert.Equal("admin", role.Entity.Role);
+            var refused = await device.ModifyUserRole(new ModifyUserRoleSM { NewRole = "admin", AffectedPrincipalId = "nobody", RequestedPrincipalId = admin });
+            Assert.Equal((IotMsgStatus.Error, "nobody is not linked to " + deviceId), (refused.Status, refused.ErrorMessage.errorMessage));
             var pin = await device.UpdateDevicePin(admin, new UpdateDevicePin { newPin = "4321", password = "pw", requestId = Guid.NewGuid().ToString() });
             Assert.Equal(IotMsgStatus.Success, pin.Status);
             var badPin = await device.UpdateDevicePin(admin, new UpdateDevicePin { newPin = "43a1", password = "pw", requestId = Guid.NewGuid().ToString() });
