@@ -747,8 +747,8 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
                 else
                     _responses.Add(iotMessageResponse);
 
-                // Every message wakes every waiter, including for ones that were not queued.
-                // Waiters then re-check the list and wait again.
+                // Every message wakes every waiter, queued or not. Waiters then re-check the list
+                // and wait again.
                 Monitor.PulseAll(_lock);
             }
         }
