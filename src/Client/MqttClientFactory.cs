@@ -39,17 +39,17 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
                 throw new ArgumentException("brokerPort");
 
             // Certificate format used to store a chain of certificates.
-            X509Certificate caCert_test = X509Certificate.CreateFromSignedFile(caCert);
+            X509Certificate caCertificate = X509Certificate.CreateFromSignedFile(caCert);
 
             // Used only to protect the converted client certificate within this call, so it never
             // leaves this method.
-            string random_pwd = "<pfx-password>";
+            string pfxPassword = "<pfx-password>";
 
             // Certificate byte[] is used to import what will be the tip of the chain : client cert.
-            X509Certificate2 cert = CertificateConverter.ConvertPemtoX509Cert(clientCert, clientCertPriKey, random_pwd);
+            X509Certificate2 cert = CertificateConverter.ConvertPemtoX509Cert(clientCert, clientCertPriKey, pfxPassword);
             // TLS 1.2 is fixed, and the CA certificate is passed so the broker can be validated
             // against it rather than the machine store alone.
-            var clientSocket = new MqttClient(brokerAddress, brokerPort, true, caCert_test, cert, MqttSslProtocols.TLSv1_2);
+            var clientSocket = new MqttClient(brokerAddress, brokerPort, true, caCertificate, cert, MqttSslProtocols.TLSv1_2);
 
             // With connect set to false the caller must call Connect itself before publishing or
             // subscribing.
@@ -57,7 +57,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
             {
                 // The client id keeps sixteen hex characters of a new GUID, so clients don't collide,
                 // and stays within the 23 characters that every MQTT 3.1.1 broker takes.
-                clientSocket.Connect($@"client_{Guid.NewGuid().ToString("N").Substring(0, 16)}");
+                clientSocket.Connect($"client_{Guid.NewGuid().ToString("N").Substring(0, 16)}");
             }
 
             // The client has no reconnect logic here; the caller owns its lifetime and
