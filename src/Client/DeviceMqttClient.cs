@@ -233,16 +233,16 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
 
             await Task.Run(async () =>
             {
-                var linkUser = await GetLinkCode();
-                addLinkedUser.linkCode = linkUser.Entity.linkCode;
+                var linkCode = await GetLinkCode();
+                addLinkedUser.linkCode = linkCode.Entity.linkCode;
                 remoteLinkUserResponse = await RemoteLinkUserWithAuthCode(addLinkedUser);
                 // The link code is copied onto the entity, so the response names the code it
                 // answers.
-                remoteLinkUserResponse.Entity.linkCode = linkUser.Entity?.linkCode;
+                remoteLinkUserResponse.Entity.linkCode = linkCode.Entity?.linkCode;
 
                 if (remoteLinkUserResponse.Status != IotMsgStatus.Error)
                 {
-                    await LinkUserAcknowledge(linkUser.Entity.linkCode);
+                    await LinkUserAcknowledge(linkCode.Entity.linkCode);
                 }
                 else
                 {
@@ -484,9 +484,9 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
         {
             // A success produces a default ack. Only a failure sets status "failed" with a reason
             // and result.
-            var e = !success ? new RemoteCommandAck { status = "failed", failureReason = failureReason, result = result } : new RemoteCommandAck();
+            var ack = !success ? new RemoteCommandAck { status = "failed", failureReason = failureReason, result = result } : new RemoteCommandAck();
 
-            return AcknowledgeRemoteCommand(e, commandExecutionId);
+            return AcknowledgeRemoteCommand(ack, commandExecutionId);
         }
 
         /// <summary>
@@ -518,14 +518,14 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
 
         public Task<IotMessageResponse<NullResponse>> SendTelemetryData(List<Dictionary<string, object>> telemetryRecords)
         {
-            var st = new TelemetryData
+            var telemetryData = new TelemetryData
             {
                 deviceId = _deviceId,
                 deviceType = _options.DeviceType,
                 records = telemetryRecords
             };
             var action = "telemetry";
-            return Publish<NullResponse>(action, null, st);
+            return Publish<NullResponse>(action, null, telemetryData);
         }
 
         public Task<IotMessageResponse<NullResponse>> SendEventData(EventData eventData)
@@ -619,7 +619,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
             // its path to open TLS.
             if (!File.Exists(ca))
             {
-                IntitalizeAwsRootPublicKeyFile();
+                InitializeAwsRootPublicKeyFile();
             }
             _client = MqttClientFactory.GetClient(SysadexUrls.Instance.AwsMqttUrl, SysadexUrls.Instance.AwsIotPort, ca, pem, pk, connect);
             // The handler is attached here. DisconnectOneClient detaches it again, and Connect
@@ -812,7 +812,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
                     //Acknowledge Link user received
                     await LinkUserAcknowledge(linkedCode);
 
-                    var lue = new RemoteLinkUserEventArgs
+                    var linkUserEventArgs = new RemoteLinkUserEventArgs
                     {
                         LinkedUserPrincipalId = responseT.Entity?.principalId,
                         UserRole = responseT.Entity?.userRole,
@@ -823,13 +823,13 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
                     // The topic is dropped from the linked-user set on both paths, so any later
                     // message on it is queued instead of raising the event again.
                     _subscribedLinkedUserResponseList.Remove(responseT.ResponseTopic);
-                    RemoteLinkUserEvent?.Invoke(this, lue);
+                    RemoteLinkUserEvent?.Invoke(this, linkUserEventArgs);
                 }
                 else
                 {
-                    var ex = "errorMessage:" + responseT.ErrorMessage.errorMessage + ", errorCode:" + responseT.ErrorMessage.errorCode;
+                    var msg = "errorMessage:" + responseT.ErrorMessage.errorMessage + ", errorCode:" + responseT.ErrorMessage.errorCode;
                     _subscribedLinkedUserResponseList.Remove(responseT.ResponseTopic);
-                    IotError?.Invoke(this, new IotCommandException(ex));
+                    IotError?.Invoke(this, new IotCommandException(msg));
                 }
             }
             catch (Exception exception)
@@ -986,25 +986,25 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
                     default:
                         {
                             // Build up the generic command-- the rest of the fields in shadowCommand.
-                            var iotReadyEvent = new IotRemoteCommandEventArgs();
-                            iotReadyEvent.Key = key;
-                            iotReadyEvent.ExecutionId = executionId;
-                            iotReadyEvent.ExexcutorPrincipalId =
+                            var eventArgs = new IotRemoteCommandEventArgs();
+                            eventArgs.Key = key;
+                            eventArgs.ExecutionId = executionId;
+                            eventArgs.ExexcutorPrincipalId =
                                 (string)shadowCommand["principalId"];
-                            iotReadyEvent.Type = (string)shadowCommand["type"];
+                            eventArgs.Type = (string)shadowCommand["type"];
 
                             // An unparsable or missing timestamp becomes DateTime.MinValue rather
                             // than failing the command.
-                            iotReadyEvent.Timestamp =
+                            eventArgs.Timestamp =
                                 DateTime.TryParse(
                                     (string)shadowCommand["timestamp"],
                                     out DateTime dt) ? dt : DateTime.MinValue;
                             // If "parameters" is missing, this throws. The command is then treated
                             // as failed in the catch block below.
-                            iotReadyEvent.Parameters =
+                            eventArgs.Parameters =
                                 shadowCommand["parameters"]
                                     .ToObject<Dictionary<string, string>>();
-                            RemoteCommandEvent?.Invoke(this, iotReadyEvent);
+                            RemoteCommandEvent?.Invoke(this, eventArgs);
                             break;
                         }
                 }
@@ -1298,7 +1298,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
             return responseT;
         }
 
-        private void IntitalizeAwsRootPublicKeyFile()
+        private void InitializeAwsRootPublicKeyFile()
         {
             File.WriteAllText(CertificateFilePathHelper.Instance.CertificateAuthority(),
                 "-----BEGIN CERTIFICATE-----\r\nMIIDQTCCAimgAwIBAgITBmyfz5m/jAo54vB4ikPmljZbyjANBgkqhkiG9w0BAQsF\r\nADA5MQswCQYDVQQGEwJVUzEPMA0GA1UEChMGQW1hem9uMRkwFwYDVQQDExBBbWF6\r\nb24gUm9vdCBDQSAxMB4XDTE1MDUyNjAwMDAwMFoXDTM4MDExNzAwMDAwMFowOTEL\r\nMAkGA1UEBhMCVVMxDzANBgNVBAoTBkFtYXpvbjEZMBcGA1UEAxMQQW1hem9uIFJv\r\nb3QgQ0EgMTCCASIwDQYJKoZIhvcNAQEBBQADggEPADCCAQoCggEBALJ4gHHKeNXj\r\nca9HgFB0fW7Y14h29Jlo91ghYPl0hAEvrAIthtOgQ3pOsqTQNroBvo3bSMgHFzZM\r\n9O6II8c+6zf1tRn4SWiw3te5djgdYZ6k/oI2peVKVuRF4fn9tBb6dNqcmzU5L/qw\r\nIFAGbHrQgLKm+a/sRxmPUDgH3KKHOVj4utWp+UhnMJbulHheb4mjUcAwhmahRWa6\r\nVOujw5H5SNz/0egwLX0tdHA114gk957EWW67c4cX8jJGKLhD+rcdqsq08p8kDi1L\r\n93FcXmn/6pUCyziKrlA4b9v7LWIbxcceVOF34GfID5yHI9Y/QCB/IIDEgEw+OyQm\r\njgSubJrIqg0CAwEAAaNCMEAwDwYDVR0TAQH/BAUwAwEB/zAOBgNVHQ8BAf8EBAMC\r\nAYYwHQYDVR0OBBYEFIQYzIU07LwMlJQuCFmcx7IQTgoIMA0GCSqGSIb3DQEBCwUA\r\nA4IBAQCY8jdaQZChGsV2USggNiMOruYou6r4lK5IpDB/G/wkjUu0yKGX9rbxenDI\r\nU5PMCCjjmCXPI6T53iHTfIUJrU6adTrCC2qJeHZERxhlbI1Bjjt/msv0tadQ1wUs\r\nN+gDS63pYaACbvXy8MWy7Vu33PqUXHeeE6V/Uq2V8viTO96LXFvKWlJbYK8U90vv\r\no/ufQJVtMVT8QtPHRh8jrdkPSHCa2XV4cdFyQzR1bldZwgJcJmApzyMZFo6IQ6XU\r\n5MsI+yMRQ+hDKXJioaldXgjUkK642M4UwtBV8ob2xJNDd2ZhwLnoQdeXeGADbkpy\r\nrqXRfboQnoZsG4q5WTP468SQvvG5\r\n-----END CERTIFICATE-----");
