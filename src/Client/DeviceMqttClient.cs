@@ -13,7 +13,6 @@ using Newtonsoft.Json.Linq;
 using Brimerel.Sysadex.Device.Sdk.Initialize;
 using Brimerel.Sysadex.Device.Sdk.Model;
 using Brimerel.Sysadex.Device.Sdk.Util;
-using System.Text;
 
 namespace Brimerel.Sysadex.Device.Sdk.Client
 {
@@ -205,9 +204,8 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
             var response = await LinkUser(addLinkedUser);
             if (response.Status != IotMsgStatus.Error)
             {
-                var certHelper = new CertificateHelper();
                 //saving certificate to pem
-                certHelper.SaveAsPem(response.Entity.certificateMetadata, "user_" + response.Entity.principalId);
+                _certificateHelper.SaveAsPem(response.Entity.certificateMetadata, "user_" + response.Entity.principalId);
             }
             return response;
         }
@@ -255,7 +253,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
 
         private async Task<IotMessageResponse<NullResponse>> LinkUserNegativeAcknowledge(string linkCode, string failureReason = null)
         {
-            var negativeAcknowledgeTopic = "linkuser/" + linkCode + "/" + "acknowledge";
+            var negativeAcknowledgeTopic = "linkuser/" + linkCode + "/acknowledge";
             var errRes = new IotMessageAcknowledge
             {
                 status = "ERROR",
@@ -346,7 +344,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
 
         private async Task<IotMessageResponse<NullResponse>> LinkUserAcknowledge(string linkCode)
         {
-            var acknowledgeTopic = "linkuser/" + linkCode + "/" + "acknowledge";
+            var acknowledgeTopic = "linkuser/" + linkCode + "/acknowledge";
             var ack = new IotMessageAcknowledge
             {
                 status = "SUCCESS"
@@ -358,7 +356,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
         {
             var action = "user/" + principalId + "/unlink";
             // Unlink is sent on the user's own client, which is created on first use.
-            var response = await Publish<NullResponse>(action, action + "/" + "status", null, new UserAuthKey(principalId));
+            var response = await Publish<NullResponse>(action, action + "/status", null, new UserAuthKey(principalId));
             // Teardown happens only when the body is exactly "SUCCESS". On any other reply the
             // user client stays connected.
             if (response.Body == "SUCCESS")
@@ -367,7 +365,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
                 if (_userClients.ContainsKey(principalId))
                 {
                     var userClient = _userClients[principalId];
-                    var responseTopic = action + "/" + "status";
+                    var responseTopic = action + "/status";
                     // This builds the same full topic name that Publish subscribed to, so the
                     // unsubscribe matches it.
                     var responseTopicFullName = (responseTopic.StartsWith(AwsTopicPrefix)) ? responseTopic : DeviceTopic + "/" + responseTopic;
@@ -381,37 +379,37 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
         public Task<IotMessageResponse<UserStorageQuotaInfoResponse>> GetUserStorageQuota(string principalId)
         {
             var action = "user/" + principalId + "/getuserstoragequotainfo";
-            return Publish<UserStorageQuotaInfoResponse>(action, "user/" + principalId + "/" + "userstoragequotainfo", null, new UserAuthKey(principalId));
+            return Publish<UserStorageQuotaInfoResponse>(action, "user/" + principalId + "/userstoragequotainfo", null, new UserAuthKey(principalId));
         }
 
         public Task<IotMessageResponse<List<AssetResponse>>> GetAssetsV2(string principalId)
         {
             var action = "user/" + principalId + "/getassetsv2";
-            return Publish<List<AssetResponse>>(action, "user/" + principalId + "/" + "assetsv2", null, new UserAuthKey(principalId));
+            return Publish<List<AssetResponse>>(action, "user/" + principalId + "/assetsv2", null, new UserAuthKey(principalId));
         }
 
         public Task<IotMessageResponse<List<AssetResponse>>> GetAssetsByFolderAssetId(string principalId, string folderAssetId, AssetRequestPaged assetRequestPaged)
         {
             var action = "user/" + principalId + "/folder/" + folderAssetId + "/getassets";
-            return Publish<List<AssetResponse>>(action, "user/" + principalId + "/folder/" + folderAssetId + "/" + "assets", assetRequestPaged, new UserAuthKey(principalId));
+            return Publish<List<AssetResponse>>(action, "user/" + principalId + "/folder/" + folderAssetId + "/assets", assetRequestPaged, new UserAuthKey(principalId));
         }
 
         public Task<IotMessageResponse<CreateFolderResponse>> CreateFolder(string principalId, CreateFolderRequest createFolderRequest)
         {
             var action = "user/" + principalId + "/createfolder";
-            return Publish<CreateFolderResponse>(action, "user/" + principalId + "/" + "createfolder" + "/" + "status", createFolderRequest, new UserAuthKey(principalId));
+            return Publish<CreateFolderResponse>(action, "user/" + principalId + "/createfolder/status", createFolderRequest, new UserAuthKey(principalId));
         }
 
         public Task<IotMessageResponse<SecureDownloadUrlResponse>> GetSecureDownloadUrl(string principalId, string fileAssetId)
         {
             var action = "user/" + principalId + "/file/" + fileAssetId + "/getsecuredownloadurl";
-            return Publish<SecureDownloadUrlResponse>(action, "user/" + principalId + "/file/" + fileAssetId + "/" + "securedownloadurl", null, new UserAuthKey(principalId));
+            return Publish<SecureDownloadUrlResponse>(action, "user/" + principalId + "/file/" + fileAssetId + "/securedownloadurl", null, new UserAuthKey(principalId));
         }
 
         public Task<IotMessageResponse<SecureDownloadUrlResponse>> GetSecureUploadUrl(string principalId, FileUploadRequest fileUploadRequest)
         {
             var action = "user/" + principalId + "/file/getsecureuploadurl";
-            return Publish<SecureDownloadUrlResponse>(action, "user/" + principalId + "/file/" + "secureuploadurl", fileUploadRequest, new UserAuthKey(principalId));
+            return Publish<SecureDownloadUrlResponse>(action, "user/" + principalId + "/file/secureuploadurl", fileUploadRequest, new UserAuthKey(principalId));
         }
 
         public Task<IotMessageResponse<NullResponse>> UpdateMetadata(UpdateMetadataRequest updateMetadataRequest)
@@ -553,7 +551,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
                 deviceName = deviceName
             };
             var action = "user/" + principalId + "/updatedevicename";
-            return Publish<IotMessageAcknowledge>(action, "user/" + principalId + "/" + "updatedevicename" + "/" + "status", updateDeviceNameRequest, new UserAuthKey(principalId));
+            return Publish<IotMessageAcknowledge>(action, "user/" + principalId + "/updatedevicename/status", updateDeviceNameRequest, new UserAuthKey(principalId));
         }
 
         public Task<IotMessageResponse<NullResponse>> UpdateDevicePin(string principalId, UpdateDevicePin updateDevicePin)
@@ -716,14 +714,13 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
             }
 
             #region SUBSCRIBE TO SHADOW          
-            // Shadow messages are parsed again here as raw UTF-8 JSON so the command object can be
-            // dispatched on its own, apart from the response queue.
-            string json = Encoding.UTF8.GetString(e.Message);
+            // Shadow messages are parsed here as JSON so the command object can be dispatched on its
+            // own, apart from the response queue.
             if (e.Topic == "$aws/things/" + _deviceId + "/shadow/get/accepted")
             {
                 // A get/accepted reply nests the command under state.desired, while a delta nests
                 // it directly under state. Hence the two different paths.
-                var command = (JObject)JObject.Parse(json)["state"]?["desired"]?["command"];
+                var command = (JObject)JObject.Parse(body)["state"]?["desired"]?["command"];
                 if (command != null)
                 {
                     OnShadowAcceptedResponseRaised(command);
@@ -731,7 +728,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
             }
             else if (e.Topic == "$aws/things/" + _deviceId + "/shadow/update/delta")
             {
-                var command = (JObject)JObject.Parse(json)["state"]?["command"];
+                var command = (JObject)JObject.Parse(body)["state"]?["command"];
                 if (command != null)
                 {
                     OnShadowAcceptedResponseRaised(command);
@@ -1092,7 +1089,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Client
                 Body = requestBody,
                 RequestTopic = (action.StartsWith(AwsTopicPrefix)) ? action : DeviceTopic + "/" + action
             };
-            var client = ((userAuthKey != null)) ? GetUserClient(userAuthKey.PrincipalId) : _client;
+            var client = userAuthKey != null ? GetUserClient(userAuthKey.PrincipalId) : _client;
             // The subscription must happen before the publish, or a fast reply could arrive before
             // anyone is listening for it.
             if (responseTopic != null)

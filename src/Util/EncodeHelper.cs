@@ -23,8 +23,7 @@ namespace Brimerel.Sysadex.Device.Sdk.Util
         {
             if (obj == null)
                 return null;
-            var serialize = JsonSerializeUtil.Serialize(obj);
-            return Encoding.UTF8.GetBytes(serialize);
+            return Encoding.UTF8.GetBytes(JsonSerializeUtil.Serialize(obj));
         }
     }
 }
